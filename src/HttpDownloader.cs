@@ -1,0 +1,66 @@
+/*
+ * Downloads a URL to a file synchronously with WebClient, creating the target folder first, and
+ * passes byte counts to an optional progress sink, ending with the final file length. Errors from
+ * the download itself reach the caller.
+ */
+using System;
+using System.IO;
+using System.Net;
+
+namespace DotNet.NemesIIS.Hot.Fix.Core
+{
+    /// <summary>
+    /// 基于 <see cref="WebClient"/> 的 HTTP 下载器，带进度回调（FR-07）。
+    /// </summary>
+    public sealed class HttpDownloader : IDownloader
+    {
+        public HttpDownloader()
+        {
+            // Adds TLS 1.2 to the process-wide protocol set without removing the others; a failure
+            // is ignored and the download goes ahead with the existing settings.
+            try
+            {
+                // 尽可能启用 TLS 1.2
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
+            }
+            catch (Exception) { }
+        }
+
+        public void DownloadFile(string url, string destinationPath, IProgress<long> progress)
+        {
+            if (string.IsNullOrEmpty(url))
+                throw new ArgumentException(L.Get("http.emptyUrl"), "url");
+
+            string dir = Path.GetDirectoryName(destinationPath);
+            if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
+                Directory.CreateDirectory(dir);
+
+            using (WebClient wc = new WebClient())
+            {
+                wc.Headers[HttpRequestHeader.UserAgent] = "DotNet.NemesIIS.Hot.Fix/1.0";
+                if (progress != null)
+                {
+                    wc.DownloadProgressChanged += delegate(object s, DownloadProgressChangedEventArgs e)
+                    {
+                        // Reports the running total of bytes received, not the increment.
+                        progress.Report(e.BytesReceived);
+                    };
+                }
+                wc.DownloadFile(new Uri(url), destinationPath);
+            }
+
+            // 补一次最终长度进度
+            if (progress != null)
+            {
+                try
+                {
+                    // A failure while reading the length is swallowed, so a finished download is
+                    // not reported as failed.
+                    long len = new FileInfo(destinationPath).Length;
+                    progress.Report(len);
+                }
+                catch (Exception) { }
+            }
+        }
+    }
+}
