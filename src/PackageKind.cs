@@ -3,6 +3,6 @@
  */
 namespace DotNet.NemesIIS.Hot.Fix.Core
 {
-    public enum PackageKind { Ms, Runtime }
+    public enum PackageKind { MsuHotFix, Runtime }
     public enum RiskLevel { NotInstalled, Safe, Vulnerable, Unknown }
 }

@@ -217,7 +217,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
             }
             // PackageKind is set on every plan that gets past the support check, including one
             // with a null KB.
-            plan.PackageKind = PackageKind.Ms;
+            plan.PackageKind = PackageKind.MsuHotFix;
             return plan;
         }
 
