@@ -215,12 +215,12 @@ namespace DotNet.NemesIIS.Hot.Fix.UI
                 Location = new Point(4, 32),
                 AutoSize = true,
             };
-            // Anchored top and right so it keeps its distance from the right edge as the header
-            // widens beyond the starting 1000-pixel window.
+            // Docked right so it stays at the header's right edge at any window width; the top
+            // padding keeps the text 12 pixels down.
             _lblPrivilege = new Label
             {
-                Anchor = AnchorStyles.Top | AnchorStyles.Right,
-                Location = new Point(700, 12),
+                Dock = DockStyle.Right,
+                Padding = new Padding(0, 12, 0, 0),
                 AutoSize = true,
                 Font = new Font(L.FontName, 9),
             };
