@@ -50,6 +50,11 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
             PackageAcquireResult result = new PackageAcquireResult();
             try
             {
+                // Both the copy and the download need the destination's folder.
+                string dir = Path.GetDirectoryName(destinationPath);
+                if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
+                    Directory.CreateDirectory(dir);
+
                 if (IsLocalFile(source))
                 {
                     // Comparing full paths without regard to case skips copying a file onto
@@ -76,10 +81,6 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
                         result.Message = L.Get("fix.unknownSource") + source;
                         return result;
                     }
-
-                    string dir = Path.GetDirectoryName(destinationPath);
-                    if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
-                        Directory.CreateDirectory(dir);
 
                     _downloader.DownloadFile(source, destinationPath, progress);
                     result.Success = true;
