@@ -62,11 +62,11 @@ namespace DotNet.NemesIIS.Hot.Fix.Tests
         public DateTime? GetLastWriteTimeUtc(string path) { return null; }
     }
 
+    /// <summary>IIS installed with ASP.NET registered.</summary>
     internal sealed class FakeIis : IIisInspector
     {
-        public bool Installed = true, AspNet = true;
-        public bool IsIisInstalled() { return Installed; }
-        public bool IsAspNetRegistered() { return AspNet; }
+        public bool IsIisInstalled() { return true; }
+        public bool IsAspNetRegistered() { return true; }
         public string GetW3SvcStatus() { return "Running"; }
         public string GetAspNetFeatureState() { return "Enabled"; }
     }
