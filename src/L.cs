@@ -493,8 +493,8 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
             Add("wua.restart", " 安装成功，需要重启。", " installed successfully; a restart is required.");
             // This text and the next embed their result codes literally. Any other code is framed
             // between wua.unknown and wua.unknownTail.
-            Add("wua.fail", " 安装失败（WUA ResultCode=2）。", " installation failed (WUA ResultCode=2).");
-            Add("wua.abort", " 安装被中止（WUA ResultCode=3）。", " installation was aborted (WUA ResultCode=3).");
+            Add("wua.fail", " 安装失败（WUA ResultCode=4）。", " installation failed (WUA ResultCode=4).");
+            Add("wua.abort", " 安装被中止（WUA ResultCode=5）。", " installation was aborted (WUA ResultCode=5).");
             Add("wua.unknown", " 安装返回未知结果码 ", " installation returned an unknown result code ");
             Add("wua.unknownTail", "。", ".");
             Add("wua.comFail", "Windows Update 安装失败: ", "Windows Update installation failed: ");

@@ -674,34 +674,39 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
         {
             WuaSearchResult result = new WuaSearchResult();
             if (string.IsNullOrWhiteSpace(kbNumber)) return result;
+            object session = null, searcher = null, searchResult = null, updates = null, u = null;
 
             try
             {
                 Type sessionType = Type.GetTypeFromProgID("Microsoft.Update.Session");
-                object session = Activator.CreateInstance(sessionType);
+                session = Activator.CreateInstance(sessionType);
 
-                object searcher = Invoke(session, "CreateUpdateSearcher");
+                searcher = Invoke(session, "CreateUpdateSearcher");
                 string query = "IsInstalled=0 and KBArticleID='" + (kbNumber ?? string.Empty).Replace("'", string.Empty) + "'";
-                object searchResult = Invoke(searcher, "Search", query);
+                searchResult = Invoke(searcher, "Search", query);
 
-                object updates = Get(searchResult, "Updates");
+                updates = Get(searchResult, "Updates");
                 int count = Convert.ToInt32(Get(updates, "Count"));
                 result.FoundCount = count;
 
                 if (count > 0)
                 {
-                    object u = Index(updates, 0);
+                    u = Index(updates, 0);
                     object title = Get(u, "Title");
                     result.FirstTitle = Convert.ToString(title);
                 }
-
-                ReleaseCom(searchResult);
-                ReleaseCom(searcher);
-                ReleaseCom(session);
             }
             catch (Exception ex)
             {
                 result.Error = ex.Message;
+            }
+            finally
+            {
+                ReleaseCom(u);
+                ReleaseCom(updates);
+                ReleaseCom(searchResult);
+                ReleaseCom(searcher);
+                ReleaseCom(session);
             }
             return result;
         }
@@ -709,7 +714,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
         public InstallResult Install(string kbNumber, IProgress<string> progress)
         {
             InstallResult ir = new InstallResult();
-            object session = null, searcher = null, searchResult = null, updates = null, installer = null;
+            object session = null, searcher = null, searchResult = null, updates = null, downloader = null, installer = null;
 
             try
             {
@@ -733,29 +738,32 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
 
                 if (progress != null) progress.Report(L.Get("wua.found") + count.ToString() + L.Get("wua.foundTail"));
 
-                installer = Invoke(updates, "CreateUpdateInstaller");
+                // The session makes both the downloader and the installer; the found updates are
+                // downloaded first, then handed to the installer.
+                downloader = Invoke(session, "CreateUpdateDownloader");
+                Set(downloader, "Updates", updates);
+                Invoke(downloader, "Download");
+                installer = Invoke(session, "CreateUpdateInstaller");
+                Set(installer, "Updates", updates);
                 Set(installer, "IsForced", false);
 
                 object installResult = Invoke(installer, "Install");
                 int resultCode = Convert.ToInt32(Get(installResult, "ResultCode"));
 
+                // WUA result codes: 2 succeeded, 4 failed, 5 aborted; the restart need is the
+                // result's RebootRequired.
                 switch (resultCode)
                 {
-                    case 0:
-                        ir.Success = true;
-                        ir.RestartRequired = false;
-                        ir.Message = "KB" + kbNumber + L.Get("wua.success");
-                        break;
-                    case 1:
-                        ir.Success = true;
-                        ir.RestartRequired = true;
-                        ir.Message = "KB" + kbNumber + L.Get("wua.restart");
-                        break;
                     case 2:
+                        ir.Success = true;
+                        ir.RestartRequired = Convert.ToBoolean(Get(installResult, "RebootRequired"));
+                        ir.Message = "KB" + kbNumber + L.Get(ir.RestartRequired ? "wua.restart" : "wua.success");
+                        break;
+                    case 4:
                         ir.Success = false;
                         ir.Message = "KB" + kbNumber + L.Get("wua.fail");
                         break;
-                    case 3:
+                    case 5:
                         ir.Success = false;
                         ir.Message = "KB" + kbNumber + L.Get("wua.abort");
                         break;
@@ -780,6 +788,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
             finally
             {
                 ReleaseCom(installer);
+                ReleaseCom(downloader);
                 ReleaseCom(updates);
                 ReleaseCom(searchResult);
                 ReleaseCom(searcher);
