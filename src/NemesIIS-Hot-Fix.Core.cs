@@ -57,7 +57,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
             internal const int CMSG_SIGNER_INFO_PARAM = 6;
             internal const uint X509_ASN_ENCODING = 0x00000001;
             internal const uint PKCS_7_ASN_ENCODING = 0x00010000;
-            internal const int CERT_FIND_ISSUER_AND_SERIAL = 9;
+            internal const int CERT_FIND_SUBJECT_CERT = 0x000B0000;
             internal const int CERT_NAME_SIMPLE_DISPLAY_TYPE = 4;
 
             [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -293,7 +293,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
                         phStore,
                         NativeMethods.PKCS_7_ASN_ENCODING | NativeMethods.X509_ASN_ENCODING,
                         0,
-                        NativeMethods.CERT_FIND_ISSUER_AND_SERIAL,
+                        NativeMethods.CERT_FIND_SUBJECT_CERT,
                         ref certInfo,
                         IntPtr.Zero);
 

@@ -15,6 +15,7 @@
 #define TRUST_E_NOSIGNATURE ((int32_t)0x800B0100)
 #define TRUST_E_SUBJECT_NOT_TRUSTED ((int32_t)0x800B0004)
 #define WTD_STATEACTION_VERIFY 1
+#define CERT_FIND_SUBJECT_CERT 0x000B0000
 
 typedef struct { uint32_t cbStruct; const uint16_t *pcwszFilePath; void *hFile; void *pgKnownSubject; } WINTRUST_FILE_INFO;
 typedef struct {
@@ -130,9 +131,11 @@ int32_t CryptMsgGetParam(void *msg, int32_t type, int32_t index, void *data, int
     return 1;
 }
 
+/* The store holds the signer's certificate alone, so a search for the signer info's subject
+ * certificate finds it; any other find type finds nothing. */
 void *CertFindCertificateInStore(void *store, uint32_t enc, int32_t flags, int32_t type, const void *para, void *prev)
 {
-    return store && !prev ? strdup(store) : NULL;
+    return store && !prev && type == CERT_FIND_SUBJECT_CERT ? strdup(store) : NULL;
 }
 
 /* Writes the name as UTF-16 into a buffer of cch characters; returns the characters written,
