@@ -5,6 +5,7 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Threading.Tasks;
 
 namespace DotNet.NemesIIS.Hot.Fix.Core
 {
@@ -47,8 +48,11 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
                     result.Started = true;
                     if (!verbRunAs)
                     {
+                        // The error stream is drained alongside the output, so a child that
+                        // fills either pipe never waits on the other.
+                        Task<string> error = proc.StandardError.ReadToEndAsync();
                         result.StandardOutput = proc.StandardOutput.ReadToEnd();
-                        result.StandardError = proc.StandardError.ReadToEnd();
+                        result.StandardError = error.GetAwaiter().GetResult();
                     }
                     proc.WaitForExit();
                     // ExitCode is read only after WaitForExit, once the process has ended.

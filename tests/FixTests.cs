@@ -185,6 +185,15 @@ namespace DotNet.NemesIIS.Hot.Fix.Tests
         }
 
         [Fact]
+        public void RunnerReadsAFullErrorStreamWithoutBlocking()
+        {
+            Task<ProcessRunResult> run = Task.Run(() => new SystemProcessRunner().Run("sh", "-c \"head -c 200000 /dev/zero >&2; echo out\"", false));
+            Assert.True(run.Wait(20000), "the runner blocked on the child's error stream");
+            Assert.Equal("out\n", run.Result.StandardOutput);
+            Assert.Equal(200000, run.Result.StandardError.Length);
+        }
+
+        [Fact]
         public void MsuInstallsThroughTheWusaStandIn()
         {
             Shell("echo payload > a.txt; gcab -c KB5137288_Net48.msu a.txt");
