@@ -1,11 +1,12 @@
 /*
- * Downloads a URL to a file synchronously with WebClient, creating the target folder first, and
- * passes byte counts to an optional progress sink, ending with the final file length. Errors from
- * the download itself reach the caller.
+ * Downloads a URL to a file with WebClient, creating the target folder first, and waits for it to
+ * end. It passes byte counts to an optional progress sink, ending with the final file length.
+ * Errors from the download itself reach the caller.
  */
 using System;
 using System.IO;
 using System.Net;
+using System.Threading.Tasks;
 
 namespace DotNet.NemesIIS.Hot.Fix.Core
 {
@@ -46,7 +47,10 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
                         progress.Report(e.BytesReceived);
                     };
                 }
-                wc.DownloadFile(new Uri(url), destinationPath);
+                // WebClient raises its progress events only for an asynchronous download, so this
+                // one starts on the thread pool, away from any caller's synchronization context,
+                // and is waited for here.
+                Task.Run(() => wc.DownloadFileTaskAsync(new Uri(url), destinationPath)).GetAwaiter().GetResult();
             }
 
             // 补一次最终长度进度

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -98,8 +99,14 @@ namespace DotNet.NemesIIS.Hot.Fix.Tests
             return port;
         }
 
+        private sealed class ProgressLog : IProgress<long>
+        {
+            public readonly List<long> Values = new List<long>();
+            public void Report(long value) { lock (Values) Values.Add(value); }
+        }
+
         [Fact]
-        public async Task AcquireDownloadsAnHttpUrl()
+        public async Task AcquireDownloadsAnHttpUrlWithProgress()
         {
             string prefix = "http://127.0.0.1:" + FreePort() + "/";
             using (var listener = new HttpListener())
@@ -109,17 +116,21 @@ namespace DotNet.NemesIIS.Hot.Fix.Tests
                 Task serve = Task.Run(() =>
                 {
                     HttpListenerContext ctx = listener.GetContext();
-                    byte[] body = Encoding.ASCII.GetBytes("msu-bytes");
+                    byte[] body = Encoding.ASCII.GetBytes(new string('m', 1 << 20));
+                    ctx.Response.ContentLength64 = body.Length;
                     ctx.Response.StatusCode = ctx.Request.Url.AbsolutePath == "/kb.msu" ? 200 : 404;
                     ctx.Response.OutputStream.Write(body, 0, body.Length);
                     ctx.Response.Close();
                 });
                 string dest = Path.Combine(_dir, "dl", "kb.msu");
-                PackageAcquireResult r = new FixService(new HttpDownloader(), _runner).Acquire(prefix + "kb.msu", dest, null);
+                var progress = new ProgressLog();
+                PackageAcquireResult r = new FixService(new HttpDownloader(), _runner).Acquire(prefix + "kb.msu", dest, progress);
                 await Task.WhenAny(serve, Task.Delay(10000));
                 Assert.True(r.Success, r.Message);
                 Assert.Equal(L.Get("fix.remote") + prefix + "kb.msu", r.Message);
-                Assert.Equal("msu-bytes", File.ReadAllText(dest));
+                Assert.Equal(1 << 20, new FileInfo(dest).Length);
+                // Progress comes while the download runs, not only the final length after it.
+                lock (progress.Values) Assert.Contains(progress.Values, v => v > 0 && v < 1 << 20);
             }
         }
 
