@@ -252,7 +252,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
             Add("msg.profileReason", "画像依据: ", "Profile basis: ");
             Add("ui.profileUncertain", "⚠ 系统画像不确定：已按最严格基线判定，请核对实际 Windows 版本。", "⚠ OS profile uncertain: the strictest baseline was applied; verify the actual Windows version.");
             Add("ui.osUnsupported", "⚠ 该 Windows 版本已停止支持，官方本次更新无对应补丁，建议升级系统。", "⚠ This Windows version is out of support; no matching update is available. Upgrade the OS.");
-            Add("msg.noOfficialFix", "该操作系统已停止支持，本次官方更新不提供对应补丁，无法自动修复。", "This OS is out of support; the official update provides no matching package, so automatic repair is unavailable.");
+            Add("msg.noOfficialFix", "本次官方更新没有与此方案对应的补丁，无法自动修复。", "The official update provides no matching package for this plan, so automatic repair is unavailable.");
             Add("msg.iis", "IIS: ", "IIS: ");
             // The leading " · " in this and the next key lets them follow msg.iis and its value on
             // one line. Joined in order with values, they read as "IIS: Installed · ASP.NET:

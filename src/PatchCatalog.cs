@@ -94,10 +94,9 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
         /// <summary>截至 2026 年 12 月安全更新，下列产品族不再提供 .NET 修复。</summary>
         public static bool IsOutOfSupport(OsProfile profile)
         {
-            // Unknown is included, so a machine whose profile could not be identified gets the
-            // same plan without a KB as the listed profiles.
-            return profile == OsProfile.Unknown
-                || profile == OsProfile.Win11_21H2
+            // Unknown is not included: a machine whose profile could not be identified gets the
+            // plan without a KB and the unknown-OS note from BuildPlan's default branch.
+            return profile == OsProfile.Win11_21H2
                 || profile == OsProfile.Win11_22H2
                 || profile == OsProfile.Win11_23H2
                 || profile == OsProfile.LegacyUnsupported;

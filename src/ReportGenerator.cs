@@ -29,7 +29,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
             sb.AppendLine(L.Get("report.profileReason") + snapshot.Os.ProfileReason);
             // Two warnings can appear under the OS section: the uncertainty line when the profile
             // was a conservative guess, and the unsupported line for every profile in
-            // IsOutOfSupport, Unknown included.
+            // IsOutOfSupport.
             if (snapshot.Os.IsProfileUncertain)
                 sb.AppendLine(L.Get("report.profileUncertain"));
             if (PatchCatalog.IsOutOfSupport(snapshot.Os.Profile))

@@ -90,14 +90,14 @@ namespace DotNet.NemesIIS.Hot.Fix.Tests
         [Theory]
         [InlineData(AppLanguage.English)]
         [InlineData(AppLanguage.Chinese)]
-        public void ReportOfAnEmptyUnknownMachineSaysUnsupportedAndNoFramework(AppLanguage language)
+        public void ReportOfAnEmptyUnknownMachineSaysNoFrameworkButNotUnsupported(AppLanguage language)
         {
             L.Language = language;
             var m = new FakeMachine();
             m.Os.Values.Clear();
             m.NetFx.Values.Clear();
             string report = ReportGenerator.Generate(m.Scan());
-            Assert.Contains(L.Get("report.osUnsupported"), report);
+            Assert.DoesNotContain(L.Get("report.osUnsupported"), report);
             Assert.Contains(L.Get("report.noFramework"), report);
             Assert.Contains(L.Get("report.safe"), report);
         }
