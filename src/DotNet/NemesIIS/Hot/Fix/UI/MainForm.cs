@@ -611,9 +611,10 @@ namespace DotNet.NemesIIS.Hot.Fix.UI
             _cmbMode.Items.Add(L.Get("ui.mode.online"));
             _cmbMode.Items.Add(L.Get("ui.mode.offline"));
             // Index 0 is set before the SelectedIndexChanged handler is attached, so
-            // UpdateSourceVisibility is not called at this point.
+            // UpdateSourceVisibility is called once by hand to disable the package controls.
             _cmbMode.SelectedIndex = 0;
             _cmbMode.SelectedIndexChanged += (s, e) => UpdateSourceVisibility();
+            UpdateSourceVisibility();
             modeWrap.Controls.Add(_cmbMode);
             root.Controls.Add(modeWrap, 1, 2);
 
@@ -989,9 +990,19 @@ namespace DotNet.NemesIIS.Hot.Fix.UI
                 // on a new line, and an empty history stays an empty string rather than a lone
                 // line break.
                 var rawLog = _logLines.Count == 0 ? string.Empty : string.Join("\r\n", _logLines.ToArray()) + "\r\n";
+                // A fix still running keeps the new fix button disabled until it completes.
+                bool fixEnabled = _btnFix == null || _btnFix.Enabled;
 
                 // 清空并重新构建
+                // The old controls are disposed once removed, releasing their window and font
+                // handles; that waits until the language combo among them has finished its event.
+                var oldControls = new Control[Controls.Count];
+                Controls.CopyTo(oldControls, 0);
                 Controls.Clear();
+                foreach (Control old in oldControls)
+                {
+                    BeginInvoke(new Action(old.Dispose));
+                }
                 // Controls.Clear has removed the old root panel, and InitializeLayout now builds
                 // and adds a complete new one, reassigning every control field.
                 InitializeLayout();
@@ -1001,6 +1012,7 @@ namespace DotNet.NemesIIS.Hot.Fix.UI
 
                 // 恢复日志
                 _txtLog.Text = rawLog;
+                _btnFix.Enabled = fixEnabled;
 
                 // The privilege label is a new blank control, so its text and color are set again.
                 RefreshPrivilegeLabel();
@@ -1054,8 +1066,8 @@ namespace DotNet.NemesIIS.Hot.Fix.UI
                     _cmbMode.SelectedIndex = modeIdx;
                 }
                 // Called explicitly because assigning an index the combo already has, such as 0,
-                // raises no SelectedIndexChanged. Without this call the package controls would
-                // keep their default enabled state.
+                // raises no SelectedIndexChanged, so the package controls follow the restored mode
+                // either way.
                 UpdateSourceVisibility();
 
                 // The bounds check keeps a stored index outside the rebuilt tab range from
