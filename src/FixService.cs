@@ -11,7 +11,7 @@ using System.IO;
 namespace DotNet.NemesIIS.Hot.Fix.Core
 {
     /// <summary>
-    /// 高层编排服务：获取补丁包、校验签名、安装补丁（FR-04/05/07）。
+    /// 高层编排服务：获取补丁包、校验签名、安装补丁。
     /// </summary>
     public sealed class FixService
     {

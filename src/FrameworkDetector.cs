@@ -14,8 +14,8 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
 {
     /// <summary>
     /// 枚举主机上 .NET Framework 的已安装分支，并按「注册表信息 + 程序集文件版本」
-    /// 二者进行交叉验证，然后相对当前 OS 的适用基线半年版号判定安全状态（FR-02、FR-03）。
-    /// 依赖经由接口注入，可在无 Windows 的环境中被单元测试覆盖（NFR-12）。
+    /// 二者进行交叉验证，然后相对当前 OS 的适用基线半年版号判定安全状态。
+    /// 依赖经由接口注入，可在无 Windows 的环境中被单元测试覆盖。
     /// </summary>
     public sealed class FrameworkDetector
     {

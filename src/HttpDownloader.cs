@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 namespace DotNet.NemesIIS.Hot.Fix.Core
 {
     /// <summary>
-    /// 基于 <see cref="WebClient"/> 的 HTTP 下载器，带进度回调（FR-07）。
+    /// 基于 <see cref="WebClient"/> 的 HTTP 下载器，带进度回调。
     /// </summary>
     public sealed class HttpDownloader : IDownloader
     {

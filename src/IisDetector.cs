@@ -7,7 +7,7 @@ using System;
 namespace DotNet.NemesIIS.Hot.Fix.Core
 {
     /// <summary>
-    /// 调用 <see cref="IIisInspector"/> 探测 IIS 运行状况并产出 <see cref="IisInfo"/>（FR-09）。
+    /// 调用 <see cref="IIisInspector"/> 探测 IIS 运行状况并产出 <see cref="IisInfo"/>。
     /// 关键判定点（localized）挂载在 <see cref="L"/>。
     /// </summary>
     public sealed class IisDetector

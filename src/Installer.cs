@@ -9,7 +9,7 @@ using System.IO;
 namespace DotNet.NemesIIS.Hot.Fix.Core
 {
     /// <summary>
-    /// 执行补丁的安装：选择安装方式 → 启动子进程 → 退出码解释（FR-05、FR-07）。
+    /// 执行补丁的安装：选择安装方式 → 启动子进程 → 退出码解释。
     /// </summary>
     public sealed class Installer
     {
