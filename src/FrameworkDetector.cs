@@ -171,12 +171,12 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
             int[] ver = VersionUtil.Parse(info.FileVersion);
             if (ver == null) return;
             int major = ver[0];
-            int build = ver[1];
+            int minor = ver[1];
             // Example: file version 4.8.9032.0 gives a second part of 8 and a third part of 9032,
             // so with a Release below 533320 the third part selects Net481, while 4.8.4700.0 with
             // the same Release gives Net48. Versions whose second part is below 8 keep the branch
             // chosen from Release, but DisplayName is still rebuilt below.
-            if (major >= 4 && build >= 8)
+            if (major >= 4 && minor >= 8)
             {
                 // 文件次版本号 8 => .NET 4.8 家族；再依 Release 与第三段区分 4.8 / 4.8.1
                 if (info.Release >= 533320)

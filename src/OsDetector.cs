@@ -101,17 +101,17 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
 
             // One result object serves every non-token branch. Uncertain starts false and is set
             // only where a branch needs it.
-            OsProfileAnalysis unknown = new OsProfileAnalysis();
+            OsProfileAnalysis result = new OsProfileAnalysis();
 
             if (isServer)
             {
-                string sr;
-                unknown.Profile = MapServer(build, out sr);
-                unknown.Reason = sr;
+                string serverReason;
+                result.Profile = MapServer(build, out serverReason);
+                result.Reason = serverReason;
                 // For servers, only an Unknown profile is flagged as uncertain; the legacy and
                 // named server profiles are treated as settled.
-                unknown.Uncertain = unknown.Profile == OsProfile.Unknown;
-                return unknown;
+                result.Uncertain = result.Profile == OsProfile.Unknown;
+                return result;
             }
 
             /* 1) 优先 DisplayVersion：最权威，官方文档化量 */
@@ -148,37 +148,37 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
                 // The build checks run from highest to lowest, so the first match is the range the
                 // build falls in. At 26300 or above, the profile is 26H2 and Uncertain is set to
                 // true.
-                unknown.Profile = OsProfile.Win11_26H2;
-                unknown.Reason = L.Get("os.modernFallback") + build + L.Get("os.conservative26H2");
-                unknown.Uncertain = true;
-                return unknown;
+                result.Profile = OsProfile.Win11_26H2;
+                result.Reason = L.Get("os.modernFallback") + build + L.Get("os.conservative26H2");
+                result.Uncertain = true;
+                return result;
             }
             if (build >= 26100)
             {
                 // Builds from 26100 to 26299 map to the shared 24H2/25H2/Server 2025 profile,
                 // which is marked as certain.
-                unknown.Profile = OsProfile.Win11_24H2_25H2_Server2025;
-                unknown.Reason = L.Get("os.26100") + " (" + build + ")";
-                unknown.Uncertain = false;
-                return unknown;
+                result.Profile = OsProfile.Win11_24H2_25H2_Server2025;
+                result.Reason = L.Get("os.26100") + " (" + build + ")";
+                result.Uncertain = false;
+                return result;
             }
             // The remaining ranges leave Uncertain false. For example, 22631 gives Win11_23H2,
             // while 22625 lands in the 22621 branch and gives Win11_22H2.
-            if (build >= 22631)            { unknown.Profile = OsProfile.Win11_23H2;                unknown.Reason = L.Get("os.22631"); return unknown; }
-            if (build >= 22621)            { unknown.Profile = OsProfile.Win11_22H2;                unknown.Reason = L.Get("os.22621"); return unknown; }
-            if (build >= 22000)            { unknown.Profile = OsProfile.Win11_21H2;                unknown.Reason = L.Get("os.22000"); return unknown; }
-            if (build >= 19045)            { unknown.Profile = OsProfile.Win10_22H2;                unknown.Reason = L.Get("os.19045"); return unknown; }
-            if (build >= 19041)            { unknown.Profile = OsProfile.Win10_21H2;                unknown.Reason = L.Get("os.19041"); return unknown; }
-            if (build >= 17763)            { unknown.Profile = OsProfile.Win10_1809_Server2019;     unknown.Reason = L.Get("os.17763"); return unknown; }
-            if (build >= 14393)            { unknown.Profile = OsProfile.Win10_1607_Server2016;     unknown.Reason = L.Get("os.14393"); return unknown; }
+            if (build >= 22631)            { result.Profile = OsProfile.Win11_23H2;                result.Reason = L.Get("os.22631"); return result; }
+            if (build >= 22621)            { result.Profile = OsProfile.Win11_22H2;                result.Reason = L.Get("os.22621"); return result; }
+            if (build >= 22000)            { result.Profile = OsProfile.Win11_21H2;                result.Reason = L.Get("os.22000"); return result; }
+            if (build >= 19045)            { result.Profile = OsProfile.Win10_22H2;                result.Reason = L.Get("os.19045"); return result; }
+            if (build >= 19041)            { result.Profile = OsProfile.Win10_21H2;                result.Reason = L.Get("os.19041"); return result; }
+            if (build >= 17763)            { result.Profile = OsProfile.Win10_1809_Server2019;     result.Reason = L.Get("os.17763"); return result; }
+            if (build >= 14393)            { result.Profile = OsProfile.Win10_1607_Server2016;     result.Reason = L.Get("os.14393"); return result; }
             // Builds below 14393 are legacy only when they lie within 40 above one of the anchors
             // in IsLegacyBuild; any other build ends as Unknown.
-            if (IsLegacyBuild(build))      { unknown.Profile = OsProfile.LegacyUnsupported;         unknown.Reason = L.Get("os.legacy") + build; return unknown; }
+            if (IsLegacyBuild(build))      { result.Profile = OsProfile.LegacyUnsupported;         result.Reason = L.Get("os.legacy") + build; return result; }
 
             // The reason carries the raw build number so the report can show what could not be
             // mapped.
-            unknown.Profile = OsProfile.Unknown; unknown.Reason = L.Get("os.unknownBuild") + build;
-            return unknown;
+            result.Profile = OsProfile.Unknown; result.Reason = L.Get("os.unknownBuild") + build;
+            return result;
         }
 
         private static OsProfile MapServer(int build, out string reason)

@@ -303,7 +303,7 @@ namespace DotNet.NemesIIS.Hot.Fix.UI
                 AutoScroll = true,
                 Padding = new Padding(18),
             };
-            var lbl = new TextBox
+            var welcomeText = new TextBox
             {
                 Multiline = true,
                 ReadOnly = true,
@@ -323,7 +323,7 @@ namespace DotNet.NemesIIS.Hot.Fix.UI
             // Switches to the scan tab first so the grid being filled is visible, then runs the
             // scan synchronously on the UI thread.
             btn.Click += (s, e) => { _tabs.SelectedTab = _tabScan; DoScan(); };
-            content.Controls.Add(lbl);
+            content.Controls.Add(welcomeText);
             content.Controls.Add(btn);
             page.Controls.Add(content);
             return page;
@@ -1282,9 +1282,9 @@ namespace DotNet.NemesIIS.Hot.Fix.UI
         {
             // The package path box and browse button are enabled only for online (1) and offline
             // (2) modes. WUA (0) and no selection (-1) disable them.
-            bool simple = _cmbMode != null && _cmbMode.SelectedIndex > 0;
-            _txtPackagePath.Enabled = simple;
-            _btnPickPackage.Enabled = simple;
+            bool usesPackage = _cmbMode != null && _cmbMode.SelectedIndex > 0;
+            _txtPackagePath.Enabled = usesPackage;
+            _btnPickPackage.Enabled = usesPackage;
         }
 
         /// <summary>
