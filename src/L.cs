@@ -366,7 +366,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
             Add("risk.unknown", "无法判定", "Unknown");
             Add("risk.notInstalled", "未安装", "Not installed");
 
-            // ---- 操作系统检测（DotNetDetector） ----
+            // ---- 操作系统检测（OsDetector） ----
             Add("os.dv26H2", " 判定为 26H2（4.8.1 阈值特殊）", " resolved as 26H2 (special 4.8.1 threshold)");
             // The os.dv* texts start with a space and read as continuations appended after another
             // reason text, not as stand-alone sentences.
@@ -410,7 +410,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
             Add("service.disabled", "未检测到 ASP.NET ISAPI 过滤器", "ASP.NET ISAPI filter not detected");
             Add("service.unknown", "未知", "Unknown");
 
-            // ---- 判定逻辑（VersionComparer） ----
+            // ---- 判定逻辑（FrameworkDetector） ----
             Add("fw.noBaseline", "该分支在本 OS 上无对应修复基线数据。", "No fixed-baseline data for this branch on this OS.");
             Add("fw.fileReadFail", "无法读取 {0} 的文件版本，无法判定。", "Could not read the file version of {0}; verdict unavailable.");
             Add("fw.vulnerable", "文件版本 {0} 低于修复基线 {1}，受 CVE-2026-142748 影响。", "File version {0} is below the fixed baseline {1}; affected by CVE-2026-142748.");
@@ -456,7 +456,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
             Add("fix.unknownSource", "无法识别的来源（既不是本地文件也不是 http(s) 地址）: ", "Unrecognized source (neither a local file nor an http(s) URL): ");
             Add("fix.acquireFail", "获取补丁包失败: ", "Failed to acquire the package: ");
 
-            // ---- 签名校验（SignatureValidator） ----
+            // ---- 签名校验（SignatureVerifier） ----
             Add("sig.notFound", "文件不存在，无法校验签名。", "File does not exist; signature cannot be verified.");
             Add("sig.valid", " Authenticode 签名有效，文件未被篡改。", " Authenticode signature is valid and the file has not been tampered with.");
             // sig.invalid opens a parenthesis that sig.invalidTail closes, and the Chinese side
@@ -470,7 +470,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
             Add("sig.notMicrosoftTail", "），拒绝安装。", "); installation refused.");
             Add("sig.noName", " 无法读取签名者名称，请确认包来源为微软官方。", " Could not read the signer name; confirm the package came from Microsoft.");
 
-            // ---- 安装引擎（UpdateInstaller） ----
+            // ---- 安装引擎（Installer） ----
             Add("install.notFound", "补丁文件不存在: ", "Package file does not exist: ");
             Add("install.unsupported", "不支持的补丁文件类型: ", "Unsupported package type: ");
             Add("install.startFail", "无法启动安装进程: ", "Could not start the installer process: ");
@@ -481,7 +481,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
             // space. Both languages take the exit code first.
             Add("install.fail", "安装失败，退出码 {0}。{1}", "Installation failed, exit code {0}. {1}");
 
-            // ---- Windows Update（WindowsUpdateClient） ----
+            // ---- Windows Update（WuaInstaller） ----
             Add("wua.connecting", "正在连接 Windows Update 搜索更新 ", "Connecting to Windows Update to search for ");
             // Ends on "KB" with no space, and wua.notFoundTail begins with punctuation, so the
             // update number sits directly between the two texts.
