@@ -30,7 +30,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
         {
             public uint cbStruct;
             public IntPtr pPolicyCallbackData;
-            public IntPtr pSIPCallbackData;
+            public IntPtr pSIPClientData;
             public uint dwUIChoice;
             public uint fdwRevocationChecks;
             public uint dwUnionChoice;
@@ -193,7 +193,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
                 WINTRUST_DATA wd = new WINTRUST_DATA();
                 wd.cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA));
                 wd.pPolicyCallbackData = IntPtr.Zero;
-                wd.pSIPCallbackData = IntPtr.Zero;
+                wd.pSIPClientData = IntPtr.Zero;
                 wd.dwUIChoice = WTD_UI_NONE;
                 wd.fdwRevocationChecks = WTD_REVOKE_IGNORE;
                 wd.dwUnionChoice = WTD_CHOICE_FILE;

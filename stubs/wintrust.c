@@ -19,7 +19,7 @@
 
 typedef struct { uint32_t cbStruct; const uint16_t *pcwszFilePath; void *hFile; void *pgKnownSubject; } WINTRUST_FILE_INFO;
 typedef struct {
-    uint32_t cbStruct; void *pPolicyCallbackData; void *pSIPCallbackData; uint32_t dwUIChoice;
+    uint32_t cbStruct; void *pPolicyCallbackData; void *pSIPClientData; uint32_t dwUIChoice;
     uint32_t fdwRevocationChecks; uint32_t dwUnionChoice; WINTRUST_FILE_INFO *pFileInfo;
     uint32_t dwStateAction; void *hWVTStateData; void *pwszURLReference; uint32_t dwProvFlags; uint32_t dwUIContext;
 } WINTRUST_DATA;
