@@ -60,8 +60,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
                 {
                     // A failure while reading the length is swallowed, so a finished download is
                     // not reported as failed.
-                    long len = new FileInfo(destinationPath).Length;
-                    progress.Report(len);
+                    progress.Report(new FileInfo(destinationPath).Length);
                 }
                 catch (Exception) { }
             }

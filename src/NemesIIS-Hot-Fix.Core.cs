@@ -484,8 +484,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
         {
             try
             {
-                RegistryView rv = ToView(view);
-                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, rv))
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, ToView(view)))
                 using (RegistryKey sub = baseKey.OpenSubKey(keyPath))
                 {
                     if (sub == null) return null;
@@ -507,8 +506,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
         {
             try
             {
-                RegistryView rv = ToView(view);
-                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, rv))
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, ToView(view)))
                 using (RegistryKey sub = baseKey.OpenSubKey(keyPath))
                 {
                     if (sub == null) return null;
@@ -526,8 +524,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
         {
             try
             {
-                RegistryView rv = ToView(view);
-                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, rv))
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, ToView(view)))
                 using (RegistryKey sub = baseKey.OpenSubKey(keyPath))
                 {
                     return sub != null;
@@ -692,8 +689,7 @@ namespace DotNet.NemesIIS.Hot.Fix.Core
                 if (count > 0)
                 {
                     u = Index(updates, 0);
-                    object title = Get(u, "Title");
-                    result.FirstTitle = Convert.ToString(title);
+                    result.FirstTitle = Convert.ToString(Get(u, "Title"));
                 }
             }
             catch (Exception ex)

@@ -5,7 +5,6 @@
 using System;
 using System.Windows.Forms;
 using DotNet.NemesIIS.Hot.Fix.Core;
-using DotNet.NemesIIS.Hot.Fix.UI;
 
 namespace DotNet.NemesIIS.Hot.Fix.UI
 {
